@@ -303,7 +303,7 @@ namespace SvgPdf {
       UpdateCount();
     }
     private void UpdateCount() { L.Caption(status, "Ve frontě: {0} SVG", files.Items.Count); RefreshDimensions(); }
-    private static IEnumerable<string> EnumerateFolder(string folder) {
+    internal static IEnumerable<string> EnumerateFolder(string folder) {
       // Files directly in the folder come first, then each subfolder depth-first.
       foreach (string file in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly))
         if (string.Equals(Path.GetExtension(file), ".svg", StringComparison.OrdinalIgnoreCase)) yield return file;
@@ -318,7 +318,7 @@ namespace SvgPdf {
     /// Existing files are never overwritten. If "a.pdf" exists the result is "a (2).pdf", then "a
     /// (3).pdf", and so on.
     /// </summary>
-    private static string FreeOutputPath(string directory, string input) {
+    internal static string FreeOutputPath(string directory, string input) {
       string name = Path.GetFileNameWithoutExtension(input), target = Path.Combine(directory, name + ".pdf"); int suffix = 2;
       while (File.Exists(target)) target = Path.Combine(directory, name + " (" + suffix++ + ").pdf");
       return target;
