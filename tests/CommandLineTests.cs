@@ -40,7 +40,7 @@ namespace SvgPdf.Tests
             Assert.StartsWith("Usage:", output);
             Assert.Contains("--convert <input.svg> <output.pdf>", output);
             Assert.Equal(2, Run("--bogus"));
-            Assert.StartsWith("CHYBA: ", error);
+            Assert.Contains("CHYBA: Neznámá volba: --bogus", error);
         }
 
         [Fact]
