@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -14,12 +15,13 @@ namespace SvgPdf.Tests
 
         /// <summary>
         /// Runs SvgPdf.exe under Mono as the README's start command does, with the console stand-in
-        /// built into stubs/ (XDG_DATA_HOME) preloaded.
+        /// built into stubs/ (XDG_DATA_HOME) preloaded. Redirected output is UTF-8 whatever the locale.
         /// </summary>
         private int Run(params string[] args)
         {
             var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SvgPdf.exe") }
-                .Concat(args).Select(arg => "\"" + arg + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                .Concat(args).Select(arg => "\"" + arg + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                    StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
             start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "libkernel32.so");
             using (Process process = Process.Start(start))
             {
