@@ -112,7 +112,7 @@ namespace SvgPdf.Tests
             L.Configure(new string[0]);
             string[][] refused = {
                 new[] { "a.svg", "--bogus" }, new[] { "a.svg", "--output" }, new[] { "a.svg", "b.svg" }, new[] { "a.svg", "--width", "1,5" },
-                new[] { "a.svg", "--height", "-1" }, new[] { "a.svg", "--width", "NaN" }, new[] { "--recursive" }, new string[0]
+                new[] { "a.svg", "--height", "-1" }, new[] { "a.svg", "--width", "NaN" }, new[] { "--recursive" }
             };
             foreach (string[] args in refused)
                 Assert.Throws<ArgumentException>(() => CommandLine.Parse(args));

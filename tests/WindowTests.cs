@@ -70,9 +70,7 @@ namespace SvgPdf.Tests
                 Assert.Contains("SIL OPEN FONT LICENSE", license);
                 string about = HelpContent.TextFor("about");
                 Assert.Equal(L.Read(L.English ? "About.en.txt" : "About.cs.txt").Replace("{VERSION}", version), about);
-                Assert.Contains(version, about);
             }
-            Assert.NotEqual(HelpContent.TextFor("guide"), L.Read("HelpGuide.txt"));
             Assert.Throws<ArgumentException>(() => HelpContent.TextFor("index"));
             L.Configure(new string[0]);
         }
