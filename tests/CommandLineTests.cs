@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -74,6 +75,17 @@ namespace SvgPdf.Tests
             Assert.Equal(2, Run("--convert", input, pdf, "50"));
         }
 
+        /// <summary>
+        /// Runs what the window's awaits post on the thread that made the window, as its message loop
+        /// would. Mono's own context posts to the thread that first made any control, which under
+        /// xunit need not be this test's.
+        /// </summary>
+        private sealed class LoopContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback callback, object state) { Posted.Enqueue(() => callback(state)); }
+        }
+
         [Fact]
         public void GuiQueuesTheInputAndItsConvertButtonConverts()
         {
@@ -81,7 +93,6 @@ namespace SvgPdf.Tests
             string folder = TestFiles.Folder(), target = Path.Combine(TestFiles.Folder(), "out");
             TestFiles.Write(folder, "a.svg", TestFiles.TextSvg("Embedded"));
             TestFiles.Write(folder, "b.svg", TestFiles.TextSvg("Embedded"));
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (MainForm form = new MainForm(UserSettings.Load(TestFiles.RegistryPath())))
             {
                 form.ApplyStartupOptions(CommandLine.Parse(new[] { "--gui", folder, "--output", target, "--width", "50" }));
@@ -92,13 +103,22 @@ namespace SvgPdf.Tests
                 NumericUpDown[] sizes = controls.OfType<NumericUpDown>().ToArray();
                 Assert.Equal(new[] { 50m, 25m }, sizes.Select(box => box.Value));
                 Assert.Contains(controls, control => control is TextBox && control.Text == target);
-                controls.OfType<Button>().Single(button => button.Text == "Převést do PDF").PerformClick();
-                Stopwatch waited = Stopwatch.StartNew();
-                while (!controls.Any(control => control.Text.StartsWith("Dokončeno:")) && waited.Elapsed.TotalSeconds < 60)
+                LoopContext loop = new LoopContext();
+                SynchronizationContext previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(loop);
+                try
                 {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
+                    controls.OfType<Button>().Single(button => button.Text == "Převést do PDF").PerformClick();
+                    Stopwatch waited = Stopwatch.StartNew();
+                    while (!controls.Any(control => control.Text.StartsWith("Dokončeno:")) && waited.Elapsed.TotalSeconds < 60)
+                    {
+                        Action posted;
+                        while (loop.Posted.TryDequeue(out posted)) posted();
+                        Application.DoEvents();
+                        Thread.Sleep(20);
+                    }
                 }
+                finally { SynchronizationContext.SetSynchronizationContext(previous); }
                 Assert.Contains(controls, control => control.Text.StartsWith("Dokončeno: 2 PDF, 0 chyb"));
                 form.Close();
             }
