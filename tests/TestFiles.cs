@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
-// L's language is one static setting, and forms stay on one thread.
+// L's language is one static setting, and no two tests build forms at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SvgPdf.Tests
