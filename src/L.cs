@@ -34,11 +34,12 @@ namespace SvgPdf {
             using (StreamReader r = new StreamReader(s, Encoding.UTF8)) return r.ReadToEnd();
         }
         /// <summary>
-        /// Text without a translation is returned unchanged, even in English.
+        /// Text without a translation is returned unchanged, even in English. Mono's serializer trims
+        /// the keys, so a key ending in a space is also looked up trimmed.
         /// </summary>
         public static string T(string text) {
             string translated;
-            return English && Translations.TryGetValue(text, out translated) ? translated : text;
+            return English && (Translations.TryGetValue(text, out translated) || Translations.TryGetValue(text.Trim(), out translated)) ? translated : text;
         }
         /// <summary>
         /// Maps English text back to its Czech key, so messages built from already translated text

@@ -44,6 +44,8 @@ namespace SvgPdf.Tests
             Assert.Contains("--convert <input.svg> <output.pdf>", output);
             Assert.Equal(2, Run("--bogus"));
             Assert.Contains("CHYBA: Neznámá volba: --bogus", error);
+            Assert.Equal(2, Run("--lang", "en", "--bogus"));
+            Assert.Contains("ERROR: Unknown option: --bogus", error);
         }
 
         [Fact]
