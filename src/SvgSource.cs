@@ -66,7 +66,8 @@ namespace SvgPdf
                     if (attr.LocalName == "href" && !IsEmbedded(attr.Value))
                         throw new InvalidDataException(L.T("Externí zdroj v SVG: ") + attr.Value +
                             L.T(". Použijte samostatné SVG s vloženými zdroji."));
-                    if (attr.LocalName == "style") CheckCss(attr.Value);
+                    // Presentation attributes such as fill, filter or clip-path take url() as CSS does.
+                    if (attr.LocalName == "style" || Regex.IsMatch(attr.Value, @"url\s*\(", RegexOptions.IgnoreCase)) CheckCss(attr.Value);
                 }
                 if (element.LocalName == "style") CheckCss(element.InnerText);
             }

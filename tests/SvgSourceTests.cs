@@ -38,11 +38,11 @@ namespace SvgPdf.Tests
             string[] contents = {
                 "<script>alert(1)</script>", "<rect><animate attributeName='x'/></rect>", "<set attributeName='x' to='1'/>",
                 "<rect onclick='x()'/>", "<image xlink:href='http://example.invalid/a.png'/>",
-                "<style>@import 'a.css';</style>", "<rect style='fill:url(http://example.invalid/a)'/>", "<style>rect{fill:url( \"a.svg#p\" )}</style>"
+                "<style>@import 'a.css';</style>", "<rect style='fill:url(http://example.invalid/a)'/>", "<rect filter='url(a.svg#f)'/>", "<style>rect{fill:url( \"a.svg#p\" )}</style>"
             };
             foreach (string content in contents)
                 Assert.Throws<InvalidDataException>(() => Read("width='10mm' height='10mm'", content));
-            Assert.Equal(10, Read("width='10mm' height='10mm'", "<use href='#a'/><image href='data:image/png;base64,AA=='/><rect style='fill:url(#g)'/>").WidthMm);
+            Assert.Equal(10, Read("width='10mm' height='10mm'", "<use href='#a'/><image href='data:image/png;base64,AA=='/><rect style='fill:url(#g)' fill='url(#g)'/>").WidthMm);
             Assert.Throws<InvalidDataException>(() => SvgSource.Read(TestFiles.Write(folder, "html.svg", "<html xmlns='http://www.w3.org/1999/xhtml'/>"), 10, 10));
             Assert.Throws<InvalidDataException>(() => Read("width='2001mm' height='10mm'", ""));
             Assert.Throws<InvalidDataException>(() => Read("width='50%'", ""));
