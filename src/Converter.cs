@@ -50,15 +50,15 @@ namespace SvgPdf
             using (var reader = new StreamReader(stream)) script = reader.ReadToEnd();
             int expected = Convert.ToInt32(await browser.EvaluateAsync(script).ConfigureAwait(false));
 
-            object document = await browser.CallAsync("DOM.getDocument", new { }).ConfigureAwait(false);
-            int rootId = Convert.ToInt32(((Dictionary<string, object>)((Dictionary<string, object>)document)["root"])["nodeId"]);
-            object query = await browser.CallAsync("DOM.querySelectorAll", new { nodeId = rootId, selector = "text,tspan" }).ConfigureAwait(false);
-            var textNodeIds = ((Dictionary<string, object>)query)["nodeIds"];
+            var document = await browser.CallAsync("DOM.getDocument", new { }).ConfigureAwait(false);
+            int rootId = Convert.ToInt32(((Dictionary<string, object>)document["root"])["nodeId"]);
+            var query = await browser.CallAsync("DOM.querySelectorAll", new { nodeId = rootId, selector = "text,tspan" }).ConfigureAwait(false);
+            var textNodeIds = query["nodeIds"];
             var textNodes = ((System.Collections.IEnumerable)textNodeIds).Cast<object>()
                 .Select(id => (object)new { nodeId = Convert.ToInt32(id) }).ToArray();
-            object fonts = await browser.CallManyAsync("CSS.getPlatformFontsForNode", textNodes).ConfigureAwait(false);
+            var fonts = await browser.CallManyAsync("CSS.getPlatformFontsForNode", textNodes).ConfigureAwait(false);
             int rendered = 0;
-            foreach (var entry in (List<Dictionary<string, object>>)fonts)
+            foreach (var entry in fonts)
             {
                 foreach (var font in (System.Collections.IEnumerable)entry["fonts"])
                 {
@@ -76,7 +76,7 @@ namespace SvgPdf
             if (expected > 0 && rendered == 0) throw new InvalidDataException(L.T("Prohlížeč nepotvrdil vykreslení textu. PDF nebylo uloženo."));
 
             // Paper size is in inches: (210 + 1) / 25.4 ≈ 8.307.
-            object result = await browser.CallAsync("Page.printToPDF", new
+            var result = await browser.CallAsync("Page.printToPDF", new
             {
                 printBackground = true,
                 displayHeaderFooter = false,
@@ -89,8 +89,7 @@ namespace SvgPdf
                 paperHeight = (svg.HeightMm + 1) / 25.4,
                 scale = 1
             }).ConfigureAwait(false);
-            var data = (Dictionary<string, object>)result;
-            byte[] pdf = Convert.FromBase64String((string)data["data"]);
+            byte[] pdf = Convert.FromBase64String((string)result["data"]);
             if (pdf.Length < 100 || Encoding.ASCII.GetString(pdf, 0, 5) != "%PDF-") throw new InvalidDataException(L.T("Prohlížeč nevrátil platné PDF."));
             pdf = PdfPageSize.SetExact(pdf, svg.WidthMm, svg.HeightMm);
             string folder = Path.GetDirectoryName(Path.GetFullPath(output));
