@@ -23,7 +23,7 @@ namespace SvgPdf {
     private readonly ToolTip errorTip = new ToolTip { AutoPopDelay = 20000, InitialDelay = 400, ReshowDelay = 100, ShowAlways = true };
     private bool running, stopRequested; private readonly UserSettings preferences;
     private bool updatingDimensions, anchorWidth; private double customWidth, customHeight; private string inputFolder;
-    public MainForm() : this(UserSettings.Load("Software\\Zalrotia\\SVG-PDF converter")) { }
+    public MainForm() : this(UserSettings.Load()) { }
     internal MainForm(UserSettings preferences) {
       // A requested language, when not null, overrides the stored one.
       this.preferences = preferences; L.Language = L.RequestedLanguage ?? preferences.Language;
