@@ -212,9 +212,9 @@ namespace SvgPdf {
             // Only the anchored side of a custom size is passed. The other side, and both sides
             // outside custom mode, go in as 0. The preview is read from the selected file, or from
             // the first file when nothing is selected.
-            var first = SvgSource.Read((string)item.Tag, size.SelectedIndex == 1 && anchorWidth ? customWidth : 0d,
-                                       size.SelectedIndex == 1 && !anchorWidth ? customHeight : 0d);
-            previewWidth = first.WidthMm; previewHeight = first.HeightMm;
+            var svg = SvgSource.Read((string)item.Tag, size.SelectedIndex == 1 && anchorWidth ? customWidth : 0d,
+                                     size.SelectedIndex == 1 && !anchorWidth ? customHeight : 0d);
+            previewWidth = svg.WidthMm; previewHeight = svg.HeightMm;
             // In custom mode the size derived from this file is kept as the new custom pair. The
             // unanchored side therefore follows the ratio of whichever file is previewed.
             if (size.SelectedIndex == 1) { customWidth = previewWidth; customHeight = previewHeight; }
