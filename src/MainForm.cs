@@ -324,7 +324,7 @@ namespace SvgPdf {
       return target;
     }
     private async Task ConvertAllAsync() {
-      var preview = new { w = 0d, h = 0d }; if (files.Items.Count == 0) { MessageBox.Show(this, L.T("Nejdříve přidejte SVG soubory.")); return; }
+      if (files.Items.Count == 0) { MessageBox.Show(this, L.T("Nejdříve přidejte SVG soubory.")); return; }
       // With no destination the chooser opens, and cancelling it aborts the run.
       if (string.IsNullOrWhiteSpace(destination.Text)) { ChooseDestination(); if (string.IsNullOrWhiteSpace(destination.Text)) return; }
       string output;
@@ -334,8 +334,8 @@ namespace SvgPdf {
       catch (Exception error) { MessageBox.Show(this, error.Message, L.T("Neplatná cílová složka")); return; }
       // Mode 0 passes 95 × 100. Mode 1 passes only the anchored side, with the other as 0. Mode 2
       // passes 0 × 0.
-      destination.Text = output; preview = new { w = size.SelectedIndex == 0 ? 95d : size.SelectedIndex == 1 && anchorWidth ? customWidth : 0,
-        h = size.SelectedIndex == 0 ? 100d : size.SelectedIndex == 1 && !anchorWidth ? customHeight : 0 };
+      destination.Text = output; double widthMm = size.SelectedIndex == 0 ? 95d : size.SelectedIndex == 1 && anchorWidth ? customWidth : 0,
+        heightMm = size.SelectedIndex == 0 ? 100d : size.SelectedIndex == 1 && !anchorWidth ? customHeight : 0;
       // Preferences are saved before the run. The rows are snapshotted; the list cannot change
       // meanwhile because the idle controls are disabled.
       SavePreferences(); var rows = files.Items.Cast<ListViewItem>().ToArray();
@@ -354,17 +354,17 @@ namespace SvgPdf {
           // Start-up runs on the thread pool so the window stays responsive.
           await Task.Run(async delegate { await engine.StartAsync(); });
           foreach (var row in rows) {
-            var job = new { input = (string)row.Tag };
+            string input = (string)row.Tag;
             // Stop is only checked between files; the file in progress always finishes.
             if (stopRequested) break; L.Row(row, "Převádím…"); row.EnsureVisible();
-            L.Caption(status, "Převádím {0}/{1}: {2}", progress.Value + 1, rows.Length, Path.GetFileName(job.input));
+            L.Caption(status, "Převádím {0}/{1}: {2}", progress.Value + 1, rows.Length, Path.GetFileName(input));
             // A failure of one file is recorded on its row and the batch continues.
             try {
               // The free name is picked just before each file, so outputs written earlier in this
               // batch are already taken into account.
-              var result = new { output = FreeOutputPath(output, job.input) };
-              await Task.Run(async delegate { await engine.ConvertAsync(job.input, result.output, preview.w, preview.h); });
-              L.Row(row, "Hotovo: {0}", Path.GetFileName(result.output)); row.ForeColor = Color.FromArgb(20, 116, 65); succeeded++;
+              string target = FreeOutputPath(output, input);
+              await Task.Run(async delegate { await engine.ConvertAsync(input, target, widthMm, heightMm); });
+              L.Row(row, "Hotovo: {0}", Path.GetFileName(target)); row.ForeColor = Color.FromArgb(20, 116, 65); succeeded++;
             }
             catch (Exception error) { L.Row(row, "Chyba (detail myší / dvojklik)"); row.ToolTipText = error.Message; row.ForeColor = Color.Firebrick; failed++; }
             progress.Value++;
